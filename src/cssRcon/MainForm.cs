@@ -38,8 +38,9 @@ namespace cssRcon
         private CSSRcon NewRcon()
         {
             CSSRcon rcon = new CSSRcon();
-            rcon.ServerOutput += line => this.ExecuteThreadSafe(() => this.Print(line));
-            rcon.Errors += line => this.ExecuteThreadSafe(() => this.Print(line));
+            StringOutput print = line => this.ExecuteThreadSafe(() => this.Print(line));
+            rcon.ServerOutput += print;
+            rcon.Errors += print;
             rcon.ConnectionSuccess += success =>
             {
                 if (success)
