@@ -210,11 +210,12 @@ namespace cssRcon
                     PacketsReceived = new byte[S.Available];
                     int x = 0;
                     int lindex = 0;
-                    // Reads whatever is queued until nothing remains; bytes arriving after the
-                    // queue first empties stay in the socket for the next call.
-                    while (S.Available > 0)
+                    int packetEnd = 0;
+                    // Reads whatever is queued, and keeps waiting while the last packet read is
+                    // incomplete, so none of its bytes are left in the socket for the next call.
+                    while (S.Available > 0 || lindex > packetEnd)
                     {
-                        int available = S.Available;
+                        int available = Math.Max(S.Available, 1);
                         // Grows the buffer when more data arrived after it was sized.
                         if (lindex + available > PacketsReceived.Length)
                         {
@@ -226,6 +227,10 @@ namespace cssRcon
                             break;
                         }
                         lindex = lindex + x;
+                        while (lindex - packetEnd >= 4 && lindex - packetEnd - 4 >= (uint)BitConverter.ToInt32(PacketsReceived, packetEnd))
+                        {
+                            packetEnd = packetEnd + 4 + BitConverter.ToInt32(PacketsReceived, packetEnd);
+                        }
                     }
                     // Trims to the bytes actually read, so Length equals the reply size.
                     if (lindex < PacketsReceived.Length)
