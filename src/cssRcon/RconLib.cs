@@ -117,8 +117,9 @@ namespace cssRcon
             try
             {
                 // Exceptions are ignored; success is judged afterwards by whether the socket still
-                // reports connected.
+                // reports connected. A socket that disconnected is closed to release its handle.
                 S.Disconnect(false);
+                S.Close();
             }
             catch (Exception)
             {
