@@ -203,8 +203,7 @@ namespace cssRcon
                     // Gives the server one second, then up to five more one-second waits until at
                     // least four bytes are queued, so a call can block about six seconds.
                     Thread.Sleep(1000);
-                    int i = 0;
-                    for (i = 0; S.Available < 4 & i < 5; i++)
+                    for (int i = 0; S.Available < 4 & i < 5; i++)
                     {
                         Thread.Sleep(1000);
                     }
