@@ -156,9 +156,8 @@ namespace cssRcon
                     {                       
                         // Splitting on newline keeps a trailing empty entry: a\nb\n gives three
                         // elements.
-                        String[] Result = Encoding.ASCII.GetString(PacketsReceived, 12, PacketsReceived.Length - 12).TrimEnd('\0').Split('\n');
-                        sResult = Result;
-                        OnServerOutput(Result.Length.ToString() + " lines/" + PacketsReceived.Length.ToString() + " packets received");
+                        sResult = Encoding.ASCII.GetString(PacketsReceived, 12, PacketsReceived.Length - 12).TrimEnd('\0').Split('\n');
+                        OnServerOutput(sResult.Length.ToString() + " lines/" + PacketsReceived.Length.ToString() + " packets received");
                         
                         return true;
                     }
