@@ -207,7 +207,7 @@ namespace cssRcon
                         Thread.Sleep(1000);
                     }
                     PacketsReceived = new byte[S.Available];
-                    int x = 0;
+                    int received = 0;
                     int lindex = 0;
                     int packetEnd = 0;
                     // Reads whatever is queued, and keeps waiting while the last packet read is
@@ -220,12 +220,12 @@ namespace cssRcon
                         {
                             Array.Resize(ref PacketsReceived, lindex + available);
                         }
-                        x = S.Receive(PacketsReceived, lindex, available, SocketFlags.None);
-                        if (x <= 0)
+                        received = S.Receive(PacketsReceived, lindex, available, SocketFlags.None);
+                        if (received <= 0)
                         {
                             break;
                         }
-                        lindex = lindex + x;
+                        lindex = lindex + received;
                         while (lindex - packetEnd >= 4 && lindex - packetEnd - 4 >= (uint)BitConverter.ToInt32(PacketsReceived, packetEnd))
                         {
                             packetEnd = packetEnd + 4 + BitConverter.ToInt32(PacketsReceived, packetEnd);
